@@ -48,6 +48,38 @@ namespace Valdeto.Mig.Model
     }
 
     [Serializable]
+    public class X509CertificateAtom : ViewModelBase
+    {
+        private X509Certificate2 _x509 = null;
+        public X509Certificate2 X509
+        {
+            get { return _x509; }
+            set
+            {
+                if (_x509 != value)
+                {
+                    _x509 = value;
+                    OnPropertyChanged("X509");
+                }
+            }
+        }
+
+        private bool _valid = false;
+        public bool Valid
+        {
+            get { return _valid; }
+            set
+            {
+                if (_valid != value)
+                {
+                    _valid = value;
+                    OnPropertyChanged("Valid");
+                }
+            }
+        }
+    }
+
+    [Serializable]
     public class X509CertificateList : ViewModelBase
     {
         private List<X509Certificate> _x509List = new List<X509Certificate>();

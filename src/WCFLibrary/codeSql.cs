@@ -1,0 +1,9 @@
+namespace Valdeto.Mig.WCFLibrary
+{
+    /// <summary>
+    /// Тип SQL-параметра.
+    /// </summary>
+    public enum codeSql
+    {
+    }
+}
