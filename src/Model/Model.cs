@@ -142,6 +142,7 @@ namespace Valdeto.Mig.Model
             }
         }
 
+        [NonSerialized]
         private InstanceContext _instanceContext = null;
         public InstanceContext InstanceContext
         {

@@ -3113,6 +3113,7 @@ namespace Valdeto.Mig.Utilites
 					_error = CommonHelper.AddNewLine(_error) + c.Message;
                     result = false;
 				}
+				CorrectSafeCanonicalizationMethods(signedXml, out _);
 				if (!signedXml.CheckSignature())
 				{
 					result = false;
