@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using Valdeto.Mig.Model;
@@ -103,12 +102,6 @@ namespace Security.Tests
             Assert.Equal(new DateTimeOffset(date, TimeSpan.FromHours(3)).LocalDateTime, CommonHelper.GetDateFromString("2020-03-04T05:06:07+03:00"));
         }
 
-        [Serializable]
-        private class Payload
-        {
-            public ClientInfo Client;
-        }
-
         private class NotSerializable
         {
         }
@@ -123,9 +116,9 @@ namespace Security.Tests
             client.File.Add(Guid.NewGuid(), new byte[] { 1, 2, 3 });
 
             string error;
-            byte[] packed = CommonHelper.CompressAndSerialize(new Payload { Client = client }, out error);
+            byte[] packed = CommonHelper.CompressAndSerialize(client, out error);
             Assert.Equal("", error);
-            var copy = ((Payload)CommonHelper.DecompressAndDeserialize(packed, out error)).Client;
+            var copy = (ClientInfo)CommonHelper.DecompressAndDeserialize(packed, out error);
             Assert.Equal("", error);
             Assert.Equal("Иван Петров", copy.Fio);
             Assert.True(copy.Certificate.ValidOCSP);
