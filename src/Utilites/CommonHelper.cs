@@ -621,13 +621,11 @@ namespace Valdeto.Mig.Utilites
             _error = String.Empty;
             try
             {
-                using (MemoryStream xms = new MemoryStream())
-                {
-                    BinaryFormatter serializer = new BinaryFormatter();
-                    serializer.Serialize(xms, obj);
-                    xms.Position = 0;
-                    return xms;
-                }
+                MemoryStream xms = new MemoryStream();
+                BinaryFormatter serializer = new BinaryFormatter();
+                serializer.Serialize(xms, obj);
+                xms.Position = 0;
+                return xms;
             }
             catch (Exception ex)
             {

@@ -125,6 +125,10 @@ namespace Security.Tests
             Assert.Single(copy.Event);
             Assert.Equal(client.File, copy.File);
 
+            var items = (string[])CommonHelper.binDeSerObject(CommonHelper.binSerObject(new[] { "a", "b" }, out error), out error);
+            Assert.Equal("", error);
+            Assert.Equal(new[] { "a", "b" }, items);
+
             Assert.Null(CommonHelper.CompressAndSerialize(new NotSerializable(), out error));
             Assert.NotEqual("", error);
             Assert.Null(CommonHelper.DecompressAndDeserialize(Encoding.ASCII.GetBytes("not gzip"), out error));
