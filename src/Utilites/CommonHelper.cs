@@ -115,9 +115,11 @@ namespace Valdeto.Mig.Utilites
                        .Replace("Г", "%C3")
                        .Replace("Д", "%C4")
                        .Replace("Е", "%C5")
+                       .Replace("Ё", "%A8")
                        .Replace("Ж", "%C6")
                        .Replace("З", "%C7")
                        .Replace("И", "%C8")
+                       .Replace("Й", "%C9")
                        .Replace("К", "%CA")
                        .Replace("Л", "%CB")
                        .Replace("М", "%CC")
@@ -146,9 +148,11 @@ namespace Valdeto.Mig.Utilites
                        .Replace("г", "%E3")
                        .Replace("д", "%E4")
                        .Replace("е", "%E5")
+                       .Replace("ё", "%B8")
                        .Replace("ж", "%E6")
                        .Replace("з", "%E7")
                        .Replace("и", "%E8")
+                       .Replace("й", "%E9")
                        .Replace("к", "%EA")
                        .Replace("л", "%EB")
                        .Replace("м", "%EC")
@@ -164,6 +168,7 @@ namespace Valdeto.Mig.Utilites
                        .Replace("ц", "%F6")
                        .Replace("ч", "%F7")
                        .Replace("ш", "%F8")
+                       .Replace("щ", "%F9")
                        .Replace("э", "%FD")
                        .Replace("ю", "%FE")
                        .Replace("я", "%FF")
@@ -644,6 +649,7 @@ namespace Valdeto.Mig.Utilites
             try
             {
                 BinaryFormatter serializer = new BinaryFormatter();
+                serializer.Binder = new SafeSerializationBinder(typeof(X509Certificate2), typeof(System.Data.DataSet));
                 return serializer.Deserialize(xms);
             }
             catch (Exception ex)
@@ -780,7 +786,7 @@ namespace Valdeto.Mig.Utilites
         public static string GetDateTimeFromTechName(string sText)
         {
             Regex r = new Regex(@"_\d\d\d\d.\d\d.\d\d_\d\d.\d\d.\d\d");
-            return r.Replace(sText, "");
+            return r.Match(sText).Value.TrimStart('_');
         }
 
         public static DateTime GetDateFromString(string sDate)
@@ -927,10 +933,10 @@ namespace Valdeto.Mig.Utilites
                 if (szName.Length > 4)
                 {
                     szName = szName.Replace(Environment.NewLine, " ");
-                    szName = szName.Replace(Convert.ToChar(13), ' ').Replace(Convert.ToChar(10), ' ').Replace(Convert.ToChar(150), '-');
-                    szName = szName.Replace(Convert.ToChar(39), Convert.ToChar(34)).Replace(Convert.ToChar(96), Convert.ToChar(34)).Replace(Convert.ToChar(132), Convert.ToChar(34));
-                    szName = szName.Replace(Convert.ToChar(145), Convert.ToChar(34)).Replace(Convert.ToChar(146), Convert.ToChar(34)).Replace(Convert.ToChar(147), Convert.ToChar(34));
-                    szName = szName.Replace(Convert.ToChar(148), Convert.ToChar(34)).Replace(Convert.ToChar(171), Convert.ToChar(34)).Replace(Convert.ToChar(187), Convert.ToChar(34));
+                    szName = szName.Replace(Convert.ToChar(13), ' ').Replace(Convert.ToChar(10), ' ').Replace(Convert.ToChar(8211), '-');
+                    szName = szName.Replace(Convert.ToChar(39), Convert.ToChar(34)).Replace(Convert.ToChar(96), Convert.ToChar(34)).Replace(Convert.ToChar(8222), Convert.ToChar(34));
+                    szName = szName.Replace(Convert.ToChar(8216), Convert.ToChar(34)).Replace(Convert.ToChar(8217), Convert.ToChar(34)).Replace(Convert.ToChar(8220), Convert.ToChar(34));
+                    szName = szName.Replace(Convert.ToChar(8221), Convert.ToChar(34)).Replace(Convert.ToChar(171), Convert.ToChar(34)).Replace(Convert.ToChar(187), Convert.ToChar(34));
                     szName = szName.Replace(Convert.ToChar(34).ToString() + Convert.ToChar(34), Convert.ToChar(34).ToString());
                     szName = szName.Replace(Convert.ToChar(34).ToString() + Convert.ToChar(34), Convert.ToChar(34).ToString());
                     szName = szName.Replace(Convert.ToChar(34).ToString() + Convert.ToChar(34), Convert.ToChar(34).ToString());

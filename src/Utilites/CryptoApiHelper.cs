@@ -110,9 +110,6 @@ namespace Valdeto.Mig.Utilites
         public static extern bool CryptReleaseContext(IntPtr hProv, uint dwFlags);
 
         [DllImport("crypt32.dll", SetLastError = true)]
-        public static extern bool CertFreeCertificateContext(IntPtr pCertContext);
-
-        [DllImport("crypt32.dll", SetLastError = true)]
         public static extern IntPtr CryptMsgOpenToDecode(uint dwMsgEncodingType, uint dwFlags, uint dwMsgType, IntPtr hCryptProv, IntPtr pRecipientInfo, IntPtr pStreamInfo);
 
         [DllImport("crypt32.dll", SetLastError = true)]

@@ -25,7 +25,7 @@ namespace Valdeto.Mig.Utilites
             bool isXmlns = true;
             XmlElement elementName = ((XmlDocument)obj).DocumentElement;  
             //  Если трансфомация идет для <SignedInfo>, то дополняем ее всеми Namespace примененными к файлу-родителю
-            if (elementName.Name.Contains("SignedInfo"))
+            if (elementName.Name.Contains("SignedInfo") && _document != null)
             {
                 //  Получаем значение дайджеста для обраабатываемого <SignedInfo>
                 string elementDigest = elementName.GetElementsByTagName("DigestValue", elementName.NamespaceURI)[0].InnerText;
@@ -42,7 +42,7 @@ namespace Valdeto.Mig.Utilites
                         break;
                 }
 
-                for (XmlNode node = nodeList[i]; node.ParentNode != null; node = node.ParentNode)
+                for (XmlNode node = nodeList[i]; node != null && node.ParentNode != null; node = node.ParentNode)
                 {
                     XmlAttributeCollection attributes = node.ParentNode.Attributes;
                     if (attributes != null)
@@ -50,13 +50,13 @@ namespace Valdeto.Mig.Utilites
                         for (i = 0; i < attributes.Count; i++)
                         {
                             XmlAttribute attribute = attributes[i];
-                            if (attribute.Prefix == "xmlns")
+                            if (attribute.Prefix == "xmlns" && !elementName.HasAttribute(attribute.Name))
                             {
                                 elementName.SetAttribute(attribute.Name, attribute.Value);
                             }
                             else if (attribute.Name == "xmlns")
                             {
-                                if (isXmlns)
+                                if (isXmlns && !elementName.HasAttribute(attribute.Name))
                                 {
                                     elementName.SetAttribute(attribute.Name, attribute.Value);
                                     isXmlns = false;

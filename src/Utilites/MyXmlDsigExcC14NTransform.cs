@@ -13,7 +13,7 @@ namespace Valdeto.Mig.Utilites
         public override void LoadInput(object obj)
         {
             XmlElement elementName = ((XmlDocument)obj).DocumentElement;           
-            if (elementName.Name == "SignedInfo")
+            if (elementName.LocalName == "SignedInfo")
             {
                 elementName.RemoveAttribute("xml:id");
             }

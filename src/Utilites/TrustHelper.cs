@@ -539,24 +539,16 @@ namespace Valdeto.Mig.Utilites
 				hMsg = CadesHelper.CadesMsgOpenToEncode(CryptoApiHelper.MY_ENCODING_TYPE, flags, pEncodeInfo, 0, IntPtr.Zero);
 				if (hMsg == IntPtr.Zero)
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CadesMsgOpenToEncode() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbContent, (uint)pbContent.Length, true))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CertFreeCertificateContext(pCerts[0].pCertInfo);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					lastError = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgUpdate() failed", new Win32Exception(lastError));
 				}
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CryptoApiHelper.CMSG_CONTENT_PARAM, 0, IntPtr.Zero, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					lastError = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(lastError));
 				}
@@ -564,20 +556,16 @@ namespace Valdeto.Mig.Utilites
 				pDataCadesEnhanced = handle.AddrOfPinnedObject();
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CryptoApiHelper.CMSG_CONTENT_PARAM, 0, pDataCadesEnhanced, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					lastError = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(lastError));
 				}
 
 				if (!CryptoApiHelper.CryptMsgClose(hMsg))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgClose() failed", new Win32Exception(win32Error));
 				}
+				hMsg = IntPtr.Zero;
 				data = new byte[size];
 				Marshal.Copy(pDataCadesEnhanced, data, 0, (int)size);
 
@@ -586,53 +574,39 @@ namespace Valdeto.Mig.Utilites
 					hMsg = CryptoApiHelper.CryptMsgOpenToDecode(CryptoApiHelper.MY_ENCODING_TYPE, flags, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 					if (hMsg == IntPtr.Zero)
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgOpenToDecode() failed", new Win32Exception(win32Error));
 					}
 					if (!CryptoApiHelper.CryptMsgUpdate(hMsg, data, (uint)data.Length, true))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 					}
 					if (!CadesHelper.CadesMsgEnhanceSignature(hMsg, 0, IntPtr.Zero))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CadesMsgEnhanceSignature() failed", new Win32Exception(win32Error));
 					}
 					size = 0;
 					if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref size))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 					}
+					handle.Free();
 					handle = GCHandle.Alloc(new byte[size], GCHandleType.Pinned);
 					pbEncoded = handle.AddrOfPinnedObject();
 					if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, pbEncoded, ref size))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 					}
 					if (!CryptoApiHelper.CryptMsgClose(hMsg))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CertFreeCertificateContext(pCerts[0].hCertStore);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgClose() failed", new Win32Exception(win32Error));
 					}
+					hMsg = IntPtr.Zero;
 					valid = new byte[size];
 					Marshal.Copy(pbEncoded, valid, 0, (int)size);
 				}
@@ -665,6 +639,22 @@ namespace Valdeto.Mig.Utilites
 				if (!hMsg.Equals(IntPtr.Zero))
 				{
 					CryptoApiHelper.CryptMsgClose(hMsg);
+				}
+				if (pSignerEncodeInfo != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pSignerEncodeInfo);
+				}
+				if (pData != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pData);
+				}
+				if (pSignedInfo != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pSignedInfo);
+				}
+				if (pEncodeInfo != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pEncodeInfo);
 				}
 			}
 
@@ -757,14 +747,11 @@ namespace Valdeto.Mig.Utilites
 				hMsg = CryptoApiHelper.CryptMsgOpenToDecode(CryptoApiHelper.MY_ENCODING_TYPE, flags, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 				if (hMsg == IntPtr.Zero)
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgOpenToDecode() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbMessage, (uint)pbMessage.Length, true))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 				}
@@ -772,8 +759,6 @@ namespace Valdeto.Mig.Utilites
 				{
 					if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbContent, (uint)pbContent.Length, true))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 					}
@@ -799,15 +784,11 @@ namespace Valdeto.Mig.Utilites
 
 				if (!CadesHelper.CadesMsgAddEnhancedSignature(hMsg, ref cosignMessagePara))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CadesMsgAddEnhancedSignature() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
@@ -815,22 +796,21 @@ namespace Valdeto.Mig.Utilites
 				pEncodedMessage = handle.AddrOfPinnedObject();
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, pEncodedMessage, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgClose(hMsg))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgClose() failed", new Win32Exception(win32Error));
 				}
+				hMsg = IntPtr.Zero;
 				if (!CryptoApiHelper.CryptReleaseContext(hCryptProv, 0))
 				{
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptReleaseContext() failed", new Win32Exception(win32Error));
 				}
+				hCryptProv = IntPtr.Zero;
 				message = new byte[size];
 				Marshal.Copy(pEncodedMessage, message, 0, (int)size);
 			}
@@ -961,14 +941,11 @@ namespace Valdeto.Mig.Utilites
 				hMsg = CryptoApiHelper.CryptMsgOpenToDecode(CryptoApiHelper.MY_ENCODING_TYPE, flags, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 				if (hMsg == IntPtr.Zero)
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgOpenToDecode() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbMessage, (uint)pbMessage.Length, true))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 				}
@@ -976,8 +953,6 @@ namespace Valdeto.Mig.Utilites
 				{
 					if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbContent, (uint)pbContent.Length, true))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 					}
@@ -1010,6 +985,7 @@ namespace Valdeto.Mig.Utilites
 				signPara.pSignerCert = clientX509.Handle;
 				cosignMessagePara = new CadesHelper.CADES_COSIGN_PARA();
 				cosignMessagePara.dwSize = (uint)Marshal.SizeOf(cosignMessagePara);
+				Marshal.FreeHGlobal(pSigner);
 				pSigner = Marshal.AllocHGlobal(Marshal.SizeOf(csignerInfo));
 				Marshal.StructureToPtr(csignerInfo, pSigner, false);
 				cosignMessagePara.pSigner = pSigner;
@@ -1019,15 +995,11 @@ namespace Valdeto.Mig.Utilites
 
 				if (!CadesHelper.CadesMsgAddEnhancedSignature(hMsg, ref cosignMessagePara))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CadesMsgAddEnhancedSignature() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
@@ -1035,23 +1007,22 @@ namespace Valdeto.Mig.Utilites
 				pbEncodedMessage = handle.AddrOfPinnedObject();
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, pbEncodedMessage, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
 
 				if (!CryptoApiHelper.CryptMsgClose(hMsg))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgClose() failed", new Win32Exception(win32Error));
 				}
+				hMsg = IntPtr.Zero;
 				if (!CryptoApiHelper.CryptReleaseContext(hCryptProv, 0))
 				{
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptReleaseContext() failed", new Win32Exception(win32Error));
 				}
+				hCryptProv = IntPtr.Zero;
 				message = new byte[size];
 				Marshal.Copy(pbEncodedMessage, message, 0, (int)size);
 			}
@@ -1091,6 +1062,10 @@ namespace Valdeto.Mig.Utilites
 				if (pSignPara != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(pSignPara);
+				}
+				if (pSignerEncodeInfo != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pSignerEncodeInfo);
 				}
 			}
 
@@ -1144,8 +1119,8 @@ namespace Valdeto.Mig.Utilites
                 chain.Build(clientX509);
                 certificateChain = new X509ChainElement[chain.ChainElements.Count];
                 chain.ChainElements.CopyTo(certificateChain, 0);
-                chainCerts = new X509Certificate2[certificateChain.Length - 1];
-                for (int i = 0; i < certificateChain.Length - 1; i++)
+                chainCerts = new X509Certificate2[Math.Max(certificateChain.Length - 1, 1)];
+                for (int i = 0; i < chainCerts.Length; i++)
                 {
                     chainCerts[i] = certificateChain[i].Certificate;
                 }
@@ -1181,14 +1156,11 @@ namespace Valdeto.Mig.Utilites
 				hMsg = CryptoApiHelper.CryptMsgOpenToDecode(CryptoApiHelper.MY_ENCODING_TYPE, flags, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 				if (hMsg == IntPtr.Zero)
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgOpenToDecode() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbMessage, (uint)pbMessage.Length, true))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 				}
@@ -1196,8 +1168,6 @@ namespace Valdeto.Mig.Utilites
 				{
 					if (!CryptoApiHelper.CryptMsgUpdate(hMsg, pbContent, (uint)pbContent.Length, true))
 					{
-						CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-						CryptoApiHelper.CryptMsgClose(hMsg);
 						int win32Error = Marshal.GetLastWin32Error();
 						throw new Exception("CryptMsgUpdate() failed", new Win32Exception(win32Error));
 					}
@@ -1225,15 +1195,11 @@ namespace Valdeto.Mig.Utilites
 
 				if (!CadesHelper.CadesMsgAddEnhancedSignature(hMsg, ref cosignMessagePara))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CadesMsgAddEnhancedSignature() failed", new Win32Exception(win32Error));
 				}
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, IntPtr.Zero, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
@@ -1241,24 +1207,23 @@ namespace Valdeto.Mig.Utilites
 				pbEncodedMessage = handle.AddrOfPinnedObject();
 				if (!CryptoApiHelper.CryptMsgGetParam(hMsg, CMSG_ENCODED_MESSAGE, 0, pbEncodedMessage, ref size))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
-					CryptoApiHelper.CryptMsgClose(hMsg);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgGetParam() failed", new Win32Exception(win32Error));
 				}
 
 				if (!CryptoApiHelper.CryptMsgClose(hMsg))
 				{
-					CryptoApiHelper.CryptReleaseContext(hCryptProv, 0);
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptMsgClose() failed", new Win32Exception(win32Error));
 				}
+				hMsg = IntPtr.Zero;
 
 				if (!CryptoApiHelper.CryptReleaseContext(hCryptProv, 0))
 				{
 					int win32Error = Marshal.GetLastWin32Error();
 					throw new Exception("CryptReleaseContext() failed", new Win32Exception(win32Error));
 				}
+				hCryptProv = IntPtr.Zero;
 
 				message = new byte[size];
 				Marshal.Copy(pbEncodedMessage, message, 0, (int)size);
@@ -2182,14 +2147,14 @@ namespace Valdeto.Mig.Utilites
                 {
                     error = CommonHelper.AddNewLine(error) + "Документ зашифрован не на текущем сертификате ...";
                     MemoryManagement.FlushMemory();
-                    return envelopedCms.ContentInfo.Content;
+                    return null;
                 }
 
                 if (clientX509.PrivateKey == null)
                 {
                     error = CommonHelper.AddNewLine(error) + "Нет секретного ключа, соответствующего текущему сертификату ...";
                     MemoryManagement.FlushMemory();
-                    return envelopedCms.ContentInfo.Content;  
+                    return null;
                 }
 	
 				envelopedCms.Decrypt(myRecipient);
@@ -2291,7 +2256,10 @@ namespace Valdeto.Mig.Utilites
 					}
 				}
 
-				encrypt = msEncrypt.ToArray();
+				if (encrypt != null)
+				{
+					encrypt = msEncrypt.ToArray();
+				}
 			}
 			MemoryManagement.FlushMemory();
 			return encrypt;
@@ -2336,6 +2304,7 @@ namespace Valdeto.Mig.Utilites
 						int ivLength = srDecrypt.ReadInt32();
 						iv = srDecrypt.ReadBytes(ivLength);
 						BinaryFormatter binaryFormatter = new BinaryFormatter();
+						binaryFormatter.Binder = new SafeSerializationBinder(typeof(Gost3410Parameters));
 						Gost3410Parameters publickey = (Gost3410Parameters)binaryFormatter.Deserialize(msDecrypt);
 						var keyAgreement = server_gost3410.CreateAgree(publickey);
 						SymmetricAlgorithm symmetricAlgorithm = keyAgreement.Unwrap(wrappedKey, GostKeyWrapMethod.CryptoProKeyWrap);
@@ -2412,6 +2381,11 @@ namespace Valdeto.Mig.Utilites
                 MemoryManagement.FlushMemory();
                 return null;
 			}
+            if (error.Length > 0)
+            {
+                MemoryManagement.FlushMemory();
+                return null;
+            }
             if (!XmlVerify(doc, out error))
             {
                 MemoryManagement.FlushMemory();
@@ -2641,6 +2615,8 @@ namespace Valdeto.Mig.Utilites
 			catch (Exception c)
 			{
                 error = CommonHelper.AddNewLine(error) + c.Message;
+                MemoryManagement.FlushMemory();
+                return;
             }
 			XmlElement xmlDigitalSignature = signedXml.GetXml();
 			try
@@ -2803,6 +2779,7 @@ namespace Valdeto.Mig.Utilites
 				{
 					error = CommonHelper.AddNewLine(error) + c.Message;
 					result = false;
+					continue;
 				}
 			    CorrectSafeCanonicalizationMethods(signedXml, out _error);
 				if (!signedXml.CheckSignature())
@@ -2855,6 +2832,7 @@ namespace Valdeto.Mig.Utilites
 				{
 					error = CommonHelper.AddNewLine(error) + c.Message;
 					result = false;
+					continue;
 				}
 			    CorrectSafeCanonicalizationMethods(signedXml, out _error);
 				if (!signedXml.CheckSignature())
@@ -2912,6 +2890,7 @@ namespace Valdeto.Mig.Utilites
 				{
 					error = CommonHelper.AddNewLine(error) + c.Message;
                     result = false;
+                    continue;
 				}
 			    CorrectSafeCanonicalizationMethods(signedXml, out _error);
 				if (!signedXml.CheckSignature())

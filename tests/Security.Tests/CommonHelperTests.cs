@@ -29,6 +29,7 @@ namespace Security.Tests
         public void C2_UrlReplaceGivesWindows1251Url()
         {
             Assert.Equal("%C8%E2%E0%ED+%CF%E5%F2%F0%EE%E2", CommonHelper.UrlReplace("Иван Петров"));
+            Assert.Equal("%C9%E9%D9%F9%A8%B8", CommonHelper.UrlReplace("ЙйЩщЁё"));
         }
 
         [Fact]
@@ -134,6 +135,8 @@ namespace Security.Tests
             Assert.Null(CommonHelper.DecompressAndDeserialize(Encoding.ASCII.GetBytes("not gzip"), out error));
             Assert.NotEqual("", error);
             Assert.Null(CommonHelper.DecompressAndDeserialize(null, out error));
+            Assert.Null(CommonHelper.DecompressAndDeserialize(CommonHelper.CompressAndSerialize(new Version(1, 2), out error), out error));
+            Assert.NotEqual("", error);
         }
 
         [Fact]
@@ -143,7 +146,7 @@ namespace Security.Tests
             Assert.Equal("ООО Ромашка a b", CommonHelper.GetCompanyNorm("ООО «Ромашка» (a|b)"));
             Assert.Equal("Schuka Ezh, ezh Yasha", CommonHelper.GetRus2Eng("Щука Ёж, ёж Яша"));
             Assert.Equal("report.xml", CommonHelper.ClearDateTime("report_2020.03.04_05.06.07.xml"));
-            Assert.Equal("report.xml", CommonHelper.GetDateTimeFromTechName("report_2020.03.04_05.06.07.xml"));
+            Assert.Equal("2020.03.04_05.06.07", CommonHelper.GetDateTimeFromTechName("report_2020.03.04_05.06.07.xml"));
         }
 
         [Fact]

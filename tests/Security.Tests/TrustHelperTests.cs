@@ -181,6 +181,17 @@ namespace Security.Tests
 
             Assert.False(TrustHelper.XmlVerify(Content, out error));
             Assert.NotEqual("", error);
+
+            // A Signature that fails to load (an element it does not know), with the GOST method XmlSign writes.
+            XmlDocument malformed = SignedXmlDocument();
+            var signature = (XmlElement)malformed.GetElementsByTagName("Signature", DsigNs)[0];
+            ((XmlElement)signature.GetElementsByTagName("SignatureMethod", DsigNs)[0]).SetAttribute("Algorithm", "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102001-gostr3411");
+            signature.AppendChild(malformed.CreateElement("Unknown", DsigNs));
+            Assert.False(TrustHelper.XmlVerify(TrustHelper.Xml2Byte(malformed, out error), out error));
+            Assert.Contains("Signature", error);
+            Assert.False(TrustHelper.XmlVerify(malformed, out error));
+            Assert.False(TrustHelper.XmlVerify(malformed, out signers, out error));
+            Assert.Empty(signers.ListX509);
             Assert.Null(TrustHelper.Byte2Xml(Content, out error));
             Assert.NotEqual("", error);
         }
@@ -196,6 +207,13 @@ namespace Security.Tests
             var c14n = new MyXmlDsigC14NTransform();
             c14n.LoadInput(signedInfo);
             Assert.Equal("<SignedInfo xmlns=\"" + DsigNs + "\" xmlns:p=\"urn:p\"><DigestValue>AA</DigestValue></SignedInfo>", Output(c14n));
+
+            // A document without this SignedInfo (stale) adds nothing.
+            document.LoadXml("<root xmlns:p=\"urn:p\"><Signature xmlns=\"" + DsigNs + "\"><SignedInfo><DigestValue>BB</DigestValue></SignedInfo></Signature></root>");
+            signedInfo.LoadXml("<SignedInfo xmlns=\"" + DsigNs + "\"><DigestValue>AA</DigestValue></SignedInfo>");
+            c14n = new MyXmlDsigC14NTransform();
+            c14n.LoadInput(signedInfo);
+            Assert.Equal("<SignedInfo xmlns=\"" + DsigNs + "\"><DigestValue>AA</DigestValue></SignedInfo>", Output(c14n));
 
             var exclusive = new MyXmlDsigExcC14NTransform();
             signedInfo.LoadXml("<SignedInfo xml:id=\"id1\"><DigestValue>AA</DigestValue></SignedInfo>");
@@ -252,6 +270,13 @@ namespace Security.Tests
             Assert.NotEqual("", error);
             string contentFile = Path.GetTempFileName();
             File.WriteAllBytes(contentFile, Content);
+            TrustHelper.XmlSign(contentFile, contentFile + ".xml", Certs.Signer, "FCDR", out error);
+            Assert.NotEqual("", error);
+            Assert.False(File.Exists(contentFile + ".xml"));
+            File.Delete(contentFile);
+
+            // The RSA key cannot make the GOST signature: the error comes back, nothing is written.
+            File.WriteAllText(contentFile, "<message><body>Текст</body></message>");
             TrustHelper.XmlSign(contentFile, contentFile + ".xml", Certs.Signer, "FCDR", out error);
             Assert.NotEqual("", error);
             Assert.False(File.Exists(contentFile + ".xml"));
