@@ -410,13 +410,11 @@ namespace Valdeto.Mig.Utilites
                 }
                 try
                 {
-                    return new Nullable<DateTime>(DateTime.ParseExact(_obj.ToString(), "dd.MM.yyyy HH:mm:ss", new System.Globalization.CultureInfo("ru-Ru")));
+                    return DateTime.ParseExact(_obj.ToString(), "dd.MM.yyyy HH:mm:ss", new System.Globalization.CultureInfo("ru-Ru"));
                 }
                 catch
                 {
-                    DateTime? Dat;
-                    Dat = null;
-                    return Dat;
+                    return null;
                 }
             }
             return null;
@@ -427,13 +425,11 @@ namespace Valdeto.Mig.Utilites
             {
                 try
                 {
-                    return new Nullable<DateTime>(DateTime.ParseExact(_dateText, _format, new System.Globalization.CultureInfo("ru-Ru")));
+                    return DateTime.ParseExact(_dateText, _format, new System.Globalization.CultureInfo("ru-Ru"));
                 }
                 catch
                 {
-                    DateTime? Dat;
-                    Dat = null;
-                    return Dat;
+                    return null;
                 }
             }
             return null;
@@ -448,13 +444,11 @@ namespace Valdeto.Mig.Utilites
                 }
                 try
                 {
-                    return new Nullable<DateTime>(DateTime.ParseExact(_obj.ToString(), _format, new System.Globalization.CultureInfo("ru-Ru")));
+                    return DateTime.ParseExact(_obj.ToString(), _format, new System.Globalization.CultureInfo("ru-Ru"));
                 }
                 catch
                 {
-                    DateTime? Dat;
-                    Dat = null;
-                    return Dat;
+                    return null;
                 }
             }
             return null;
@@ -495,10 +489,9 @@ namespace Valdeto.Mig.Utilites
         /// <param name="_text">текст для конвертации</param>
         public static byte[] ConvertStringToBytes(string _text)
         {
-            Encoding unicode = Encoding.UTF8;
             if (_text != null)
             {
-                return unicode.GetBytes(_text);
+                return utf8.GetBytes(_text);
             }
             return null;
         }
@@ -508,10 +501,9 @@ namespace Valdeto.Mig.Utilites
         /// </summary>
         public static string ConvertBytesToString(byte[] _bytes)
         {
-            Encoding unicode = Encoding.UTF8;
             if (_bytes != null)
             {
-                return unicode.GetString(_bytes);
+                return utf8.GetString(_bytes);
             }
             return "";
         }
@@ -541,8 +533,8 @@ namespace Valdeto.Mig.Utilites
         {
             _error = String.Empty;
             MemoryStream serialized = binSerObject(graph, out _error);
-            byte[] Buffer = serialized != null ? serialized.ToArray() : null;
-            if (Buffer != null && Buffer.Length != 0)
+            byte[] buffer = serialized != null ? serialized.ToArray() : null;
+            if (buffer != null && buffer.Length != 0)
             {
                 try
                 {
@@ -550,7 +542,7 @@ namespace Valdeto.Mig.Utilites
                     {
                         using (GZipStream gzipStream = new GZipStream(memory, CompressionMode.Compress, true))
                         {
-                            gzipStream.Write(Buffer, 0, Buffer.Length);
+                            gzipStream.Write(buffer, 0, buffer.Length);
                         }
 
                         byte[] compressedData = new byte[memory.Length];
@@ -970,40 +962,40 @@ namespace Valdeto.Mig.Utilites
             try
             {
                 szResult = szResult.Replace('(', ' ').Replace(')', ' ').Replace('{', ' ').Replace('}', ' ').Replace('[', ' ').Replace(']', ' ').Replace('<', ' ').Replace('>', ' ').Replace(Convert.ToChar(34), ' ');
-                List<string> LIST = new List<string>();
-                LIST.Add("ПУБЛИЧНОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("ОТКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("ЗАКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО ОТКРЫТОГО ТИПА");
-                LIST.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО ЗАКРЫТОГО ТИПА");
-                LIST.Add("ДОЧЕРНЕЕ ОТКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("ДОЧЕРНЕЕ ЗАКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("ОБЩЕСТВО С ОГРАНИЧЕННОЙ ОТВЕТСТВЕННОСТЬЮ");
-                LIST.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО");
-                LIST.Add("АКЦИОНЕРНЫЙ КОММЕРЧЕСКИЙ БАНК");
-                LIST.Add("КОММЕРЧЕСКИЙ БАНК");
-                LIST.Add("ПАО");
-                LIST.Add("ЗАО");
-                LIST.Add("ОАО");
-                LIST.Add("АООТ");
-                LIST.Add("АОЗТ");
-                LIST.Add("ДОАО");
-                LIST.Add("ООО");
-                LIST.Add("БАО");
-                LIST.Add("АО");
-                LIST.Add("РСР");
-                LIST.Add("СР");
-                LIST.Add("Агентство");
-                foreach (string ORG in LIST)
+                List<string> legalForms = new List<string>();
+                legalForms.Add("ПУБЛИЧНОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("ОТКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("ЗАКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО ОТКРЫТОГО ТИПА");
+                legalForms.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО ЗАКРЫТОГО ТИПА");
+                legalForms.Add("ДОЧЕРНЕЕ ОТКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("ДОЧЕРНЕЕ ЗАКРЫТОЕ АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("ОБЩЕСТВО С ОГРАНИЧЕННОЙ ОТВЕТСТВЕННОСТЬЮ");
+                legalForms.Add("АКЦИОНЕРНОЕ ОБЩЕСТВО");
+                legalForms.Add("АКЦИОНЕРНЫЙ КОММЕРЧЕСКИЙ БАНК");
+                legalForms.Add("КОММЕРЧЕСКИЙ БАНК");
+                legalForms.Add("ПАО");
+                legalForms.Add("ЗАО");
+                legalForms.Add("ОАО");
+                legalForms.Add("АООТ");
+                legalForms.Add("АОЗТ");
+                legalForms.Add("ДОАО");
+                legalForms.Add("ООО");
+                legalForms.Add("БАО");
+                legalForms.Add("АО");
+                legalForms.Add("РСР");
+                legalForms.Add("СР");
+                legalForms.Add("Агентство");
+                foreach (string legalForm in legalForms)
                 {
                     szResult = " " + szResult + " ";
-                    string szOrg = " " + ORG.ToUpper() + " ";
+                    string szOrg = " " + legalForm.ToUpper() + " ";
                     int iFix = szResult.ToUpper().IndexOf(szOrg);
                     if (iFix >= 0)
                     {
                         szResult = szResult.Remove(iFix, szOrg.Length);
                     }
-                    szResult = szResult.Replace(" " + ORG + " ", " ");
+                    szResult = szResult.Replace(" " + legalForm + " ", " ");
                 }
                 szResult = FullNameToFullName(szResult);
                 if (szResult.Length == 0)
