@@ -1303,7 +1303,7 @@ namespace Valdeto.Mig.Utilites
 			{
 				cbContent = pbMessage.Length;
 
-				pbSignedMessage = Marshal.AllocHGlobal(1 * pbMessage.Length);
+				pbSignedMessage = Marshal.AllocHGlobal(pbMessage.Length);
 				Marshal.Copy(pbMessage, 0, pbSignedMessage, pbMessage.Length);
 
 				CadesSignPara.dwSize = (uint)Marshal.SizeOf(CadesSignPara);
@@ -1425,7 +1425,7 @@ namespace Valdeto.Mig.Utilites
 			{
 				cbSignedMessageBlob = pbMessage.Length;
 
-				pbSignedMessage = Marshal.AllocHGlobal(1 * pbMessage.Length);
+				pbSignedMessage = Marshal.AllocHGlobal(pbMessage.Length);
 				Marshal.Copy(pbMessage, 0, pbSignedMessage, pbMessage.Length);
 
 				VerifyPara.cbSize = (uint)Marshal.SizeOf(VerifyPara);
@@ -1584,7 +1584,7 @@ namespace Valdeto.Mig.Utilites
 			try
 			{
 				cbSignedMessageBlob = pbMessage.Length;
-				pbSignedMessage = Marshal.AllocHGlobal(1 * pbMessage.Length);
+				pbSignedMessage = Marshal.AllocHGlobal(pbMessage.Length);
 				Marshal.Copy(pbMessage, 0, pbSignedMessage, pbMessage.Length);
 
 				if (pbContent != null)
@@ -1831,8 +1831,8 @@ namespace Valdeto.Mig.Utilites
 			error = string.Empty;
 			certX509s = new X509CertificateList();
 			Valdeto.Mig.Model.X509Certificate x509;
-			X509CertificateAtom x509atom;
-			X509CertificateAtom cosignX509atom;
+			X509CertificateAtom cosignerX509atom;
+			X509CertificateAtom signerX509atom;
             
             if (message == null || message.Length == 0)
             {
@@ -1875,21 +1875,21 @@ namespace Valdeto.Mig.Utilites
 			}
             
             bool retValue = true;
-			SignerInfoEnumerator signerCertificates = signedCms.SignerInfos.GetEnumerator();
-			while (signerCertificates.MoveNext())
+			SignerInfoEnumerator signerInfos = signedCms.SignerInfos.GetEnumerator();
+			while (signerInfos.MoveNext())
 			{
-                SignerInfo signerCertificate = signerCertificates.Current;
+                SignerInfo signerInfo = signerInfos.Current;
 
-                cosignX509atom = new X509CertificateAtom();
+                signerX509atom = new X509CertificateAtom();
 
-                if (signerCertificate.Certificate != null)
+                if (signerInfo.Certificate != null)
                 {
                     if (error.Length > 0)
                     {
                         error = error + Environment.NewLine;
                     }
-                    error = error + "Проверка подписи для подписавшего '" + signerCertificate.Certificate.SubjectName.Name + "' ...";
-                    cosignX509atom.X509 = signerCertificate.Certificate;
+                    error = error + "Проверка подписи для подписавшего '" + signerInfo.Certificate.SubjectName.Name + "' ...";
+                    signerX509atom.X509 = signerInfo.Certificate;
                 }
                 else
                 {
@@ -1898,50 +1898,50 @@ namespace Valdeto.Mig.Utilites
                         error = error + Environment.NewLine;
                     }
                     error = error + "Проверка подписи для подписавшего без сертификата ...";
-                    cosignX509atom.X509 = null;
+                    signerX509atom.X509 = null;
                 }
                 try
                 {
-                    signerCertificate.CheckSignature(true);
+                    signerInfo.CheckSignature(true);
                     error = CommonHelper.AddNewLine(error) + "Успешно ...";
-                    cosignX509atom.Valid = true;
+                    signerX509atom.Valid = true;
                 }
                 catch (CryptographicException e)
                 {
                     error = CommonHelper.AddNewLine(error) + "Ошибка: " + e.Message;
                     retValue = false;
-                    cosignX509atom.Valid = false;
+                    signerX509atom.Valid = false;
                 }
 
                 x509 = new Valdeto.Mig.Model.X509Certificate();
-                x509.SignedX509.Add(cosignX509atom);
+                x509.SignedX509.Add(signerX509atom);
 
-				if (signerCertificate.CounterSignerInfos.Count > 0)
+				if (signerInfo.CounterSignerInfos.Count > 0)
 				{
-                    error = CommonHelper.AddNewLine(error) + "Количество соподписей: " + signerCertificate.CounterSignerInfos.Count.ToString();
-					SignerInfoEnumerator en = signerCertificate.CounterSignerInfos.GetEnumerator();
+                    error = CommonHelper.AddNewLine(error) + "Количество соподписей: " + signerInfo.CounterSignerInfos.Count.ToString();
+					SignerInfoEnumerator en = signerInfo.CounterSignerInfos.GetEnumerator();
 					while (en.MoveNext())
 					{
 						SignerInfo sic = en.Current;
 						
 						error = CommonHelper.AddNewLine(error) + "Проверка соподписи для соподписавшего '" + sic.Certificate.SubjectName.Name + "' ...";
 					    
-                        x509atom = new X509CertificateAtom();
-                        x509atom.X509 = sic.Certificate;
+                        cosignerX509atom = new X509CertificateAtom();
+                        cosignerX509atom.X509 = sic.Certificate;
                         try
                         {
                             sic.CheckSignature(true);
                             error = CommonHelper.AddNewLine(error) + "Успешно ...";
-                            x509atom.Valid = true;
+                            cosignerX509atom.Valid = true;
                         }
                         catch (CryptographicException e)
                         {
                             error = CommonHelper.AddNewLine(error) + "Ошибка: " + e.Message;
                             retValue = false;
-                            x509atom.Valid = false;
+                            cosignerX509atom.Valid = false;
                         }
 
-                        x509.CosignedX509.Add(x509atom);
+                        x509.CosignedX509.Add(cosignerX509atom);
 					}
 				}
 
@@ -2086,7 +2086,7 @@ namespace Valdeto.Mig.Utilites
 		}
 	
         /// <summary>
-		/// Функция подписи сообщения с использованием PKCS #7.
+		/// Функция шифрования сообщения с использованием PKCS #7.
 		/// </summary>
 		/// <param name="message">Сообщение.</param>
 		/// <param name="recipientX509s">Сертификаты получателей.</param>
@@ -2197,8 +2197,8 @@ namespace Valdeto.Mig.Utilites
 			byte[] encrypt = new byte[0];
 			string clientContainerName = "";
 
-			Gost3410 srcPublicKey = destX509.PublicKey.Key as Gost3410;
-			if (srcPublicKey == null)
+			Gost3410 destPublicKey = destX509.PublicKey.Key as Gost3410;
+			if (destPublicKey == null)
 			{
 				error = "Это не ГОСТ-овый сертификат.";
 				MemoryManagement.FlushMemory();
@@ -2217,8 +2217,8 @@ namespace Valdeto.Mig.Utilites
 			
 			Gost28147 gost28147 = Gost28147.Create();
 			Gost3410CryptoServiceProvider client_gost3410 = new Gost3410CryptoServiceProvider(new CspParameters(CspProviderType, null, clientContainerName));
-			Gost3410Parameters p3 = client_gost3410.ExportParameters(false);
-			var keyAgreement = client_gost3410.CreateAgree(srcPublicKey.ExportParameters(false));
+			Gost3410Parameters clientPublicKey = client_gost3410.ExportParameters(false);
+			var keyAgreement = client_gost3410.CreateAgree(destPublicKey.ExportParameters(false));
 			byte[] wrappedKey = keyAgreement.Wrap(gost28147, GostKeyWrapMethod.CryptoProKeyWrap);
 
 			ICryptoTransform cryptoTransform = gost28147.CreateEncryptor();
@@ -2234,7 +2234,7 @@ namespace Valdeto.Mig.Utilites
 						swEncrypt.Write(gost28147.IV.Length);
 						swEncrypt.Write(gost28147.IV);
 						BinaryFormatter binaryFormatter = new BinaryFormatter();
-						binaryFormatter.Serialize(msEncrypt, p3);
+						binaryFormatter.Serialize(msEncrypt, clientPublicKey);
 						using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, cryptoTransform, CryptoStreamMode.Write))
 						{
 							byte[] buffer = new byte[4096];
@@ -2305,8 +2305,8 @@ namespace Valdeto.Mig.Utilites
 						iv = srDecrypt.ReadBytes(ivLength);
 						BinaryFormatter binaryFormatter = new BinaryFormatter();
 						binaryFormatter.Binder = new SafeSerializationBinder(typeof(Gost3410Parameters));
-						Gost3410Parameters publickey = (Gost3410Parameters)binaryFormatter.Deserialize(msDecrypt);
-						var keyAgreement = server_gost3410.CreateAgree(publickey);
+						Gost3410Parameters clientPublicKey = (Gost3410Parameters)binaryFormatter.Deserialize(msDecrypt);
+						var keyAgreement = server_gost3410.CreateAgree(clientPublicKey);
 						SymmetricAlgorithm symmetricAlgorithm = keyAgreement.Unwrap(wrappedKey, GostKeyWrapMethod.CryptoProKeyWrap);
 						symmetricAlgorithm.IV = iv;
 						ICryptoTransform cryptoTransform = symmetricAlgorithm.CreateDecryptor();
@@ -2460,8 +2460,7 @@ namespace Valdeto.Mig.Utilites
 	        SignedXml signedXml = new SignedXml(doc);
 	        try
 	        {
-		        AsymmetricAlgorithm prKey = clientX509.PrivateKey;
-		        signedXml.SigningKey = prKey;
+		        signedXml.SigningKey = clientX509.PrivateKey;
 	        }
 	        catch (Exception c)
 	        {
@@ -2585,8 +2584,7 @@ namespace Valdeto.Mig.Utilites
 			SignedXml signedXml = new SignedXml(doc);
 			try
 			{
-    			AsymmetricAlgorithm prKey = clientX509.PrivateKey;
-    			signedXml.SigningKey = prKey;
+    			signedXml.SigningKey = clientX509.PrivateKey;
 			}
 			catch (Exception c)
 			{
@@ -2671,7 +2669,7 @@ namespace Valdeto.Mig.Utilites
 		public static byte[] XmlDeSign(byte[] _message, out string _error)
 		{
             _error = "";
-            byte[] decrypt = null;
+            byte[] data = null;
 			XmlDocument doc = new XmlDocument();
 			try
 			{
@@ -2695,10 +2693,10 @@ namespace Valdeto.Mig.Utilites
 				}
 
 				// ReSharper disable AssignNullToNotNullAttribute
-				using (MemoryStream mStrem = new MemoryStream())
+				using (MemoryStream mStream = new MemoryStream())
 				{
-					doc.Save(mStrem);
-					decrypt = mStrem.ToArray();
+					doc.Save(mStream);
+					data = mStream.ToArray();
 				}
 				// ReSharper restore AssignNullToNotNullAttribute
 			}
@@ -2707,7 +2705,7 @@ namespace Valdeto.Mig.Utilites
 				_error = c.Message;
 			}
 			MemoryManagement.FlushMemory();
-			return decrypt;
+			return data;
 		}
 
 		public static object GetPropValue(object src, string propName)
