@@ -23,16 +23,16 @@ namespace Valdeto.Mig.Utilites
         {
             int i;
             bool isXmlns = true;
-            XmlElement elementName = ((XmlDocument)obj).DocumentElement;  
+            XmlElement element = ((XmlDocument)obj).DocumentElement;  
             //  Если трансфомация идет для <SignedInfo>, то дополняем ее всеми Namespace примененными к файлу-родителю
-            if (elementName.Name.Contains("SignedInfo") && _document != null)
+            if (element.Name.Contains("SignedInfo") && _document != null)
             {
                 //  Получаем значение дайджеста для обраабатываемого <SignedInfo>
-                string elementDigest = elementName.GetElementsByTagName("DigestValue", elementName.NamespaceURI)[0].InnerText;
+                string elementDigest = element.GetElementsByTagName("DigestValue", element.NamespaceURI)[0].InnerText;
 
                 //  Выделяем из документа все элементы с таким же именем
                 XmlNodeList nodeList;
-                nodeList = _document.GetElementsByTagName(elementName.Name);
+                nodeList = _document.GetElementsByTagName(element.Name);
 
                 for (i = 0; i < nodeList.Count; i++)
                 {
@@ -50,15 +50,15 @@ namespace Valdeto.Mig.Utilites
                         for (i = 0; i < attributes.Count; i++)
                         {
                             XmlAttribute attribute = attributes[i];
-                            if (attribute.Prefix == "xmlns" && !elementName.HasAttribute(attribute.Name))
+                            if (attribute.Prefix == "xmlns" && !element.HasAttribute(attribute.Name))
                             {
-                                elementName.SetAttribute(attribute.Name, attribute.Value);
+                                element.SetAttribute(attribute.Name, attribute.Value);
                             }
                             else if (attribute.Name == "xmlns")
                             {
-                                if (isXmlns && !elementName.HasAttribute(attribute.Name))
+                                if (isXmlns && !element.HasAttribute(attribute.Name))
                                 {
-                                    elementName.SetAttribute(attribute.Name, attribute.Value);
+                                    element.SetAttribute(attribute.Name, attribute.Value);
                                     isXmlns = false;
                                 }
                             }

@@ -12,10 +12,10 @@ namespace Valdeto.Mig.Utilites
 
         public override void LoadInput(object obj)
         {
-            XmlElement elementName = ((XmlDocument)obj).DocumentElement;           
-            if (elementName.LocalName == "SignedInfo")
+            XmlElement element = ((XmlDocument)obj).DocumentElement;           
+            if (element.LocalName == "SignedInfo")
             {
-                elementName.RemoveAttribute("xml:id");
+                element.RemoveAttribute("xml:id");
             }
 
             base.LoadInput(obj);
